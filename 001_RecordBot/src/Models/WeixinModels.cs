@@ -52,6 +52,32 @@ public sealed class WeixinMessage
     public List<MessageItem>? ItemList { get; set; }
 }
 
+/// <summary>
+/// One entry of item_list. Type holds a MessageItemTypes value; it may come as a number or a
+/// numeric string.
+/// </summary>
+public sealed class MessageItem
+{
+    [JsonPropertyName("type")]
+    [JsonConverter(typeof(FlexibleNullableIntConverter))]
+    public int? Type { get; set; }
+
+    [JsonPropertyName("text_item")]
+    public TextItem? TextItem { get; set; }
+
+    [JsonPropertyName("image_item")]
+    public ImageItem? ImageItem { get; set; }
+
+    [JsonPropertyName("voice_item")]
+    public VoiceItem? VoiceItem { get; set; }
+
+    [JsonPropertyName("file_item")]
+    public FileItem? FileItem { get; set; }
+
+    [JsonPropertyName("video_item")]
+    public VideoItem? VideoItem { get; set; }
+}
+
 public sealed class TextItem
 {
     [JsonPropertyName("text")]

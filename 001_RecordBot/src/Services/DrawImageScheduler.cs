@@ -158,7 +158,8 @@ public sealed class DrawImageScheduler
                     mode,
                     message,
                     image,
-                    unclaimedBytes);
+                    unclaimedBytes,
+                    CancellationToken.None);
             }
             catch (Exception ex)
             {
@@ -196,7 +197,8 @@ public sealed class DrawImageScheduler
                     prompt,
                     contextToken,
                     referenceImage,
-                    provider);
+                    provider,
+                    CancellationToken.None);
             }
             catch (Exception ex)
             {

@@ -127,7 +127,7 @@ public interface IQwenIntentClient
     /// </summary>
     Task<LlmChatResult> ChatAsync(
         string userText,
-        IReadOnlyList<(string role, string content)> history,
+        IReadOnlyList<(string Role, string Content)> history,
         bool enableSearch,
         byte[]? image = null,
         CancellationToken ct = default);
@@ -165,7 +165,7 @@ public interface IUserSessionService
     void AppendChatTurn(string userId, string userText, string assistantText);
 
     /// <summary>取历史快照。</summary>
-    IReadOnlyList<(string role, string content)> GetChatHistory(string userId);
+    IReadOnlyList<(string Role, string Content)> GetChatHistory(string userId);
 
     /// <summary>清空某用户聊天历史。</summary>
     void ClearChatHistory(string userId);

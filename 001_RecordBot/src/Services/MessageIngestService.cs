@@ -259,7 +259,7 @@ public sealed class MessageIngestService : IMessageIngestService
         if (file?.FileItem is { } fileItem)
         {
             var name = fileItem.FileName ?? "file";
-            var classified = new ClassificationResult(_options.Value.DefaultTextCategory, name);
+            var classified = new ClassificationResult(_options.Value.DefaultTextCategory, name, null, false, null);
             // The file path is the sanitised message id, an underscore, then only the file-name
             // part of the sender's name. Path.GetFileName drops any directories in the
             // sender-supplied name. TryDownloadAsync also rejects results outside the media dir.
@@ -438,8 +438,8 @@ public sealed class MessageIngestService : IMessageIngestService
         {
             // The amount is formatted with the current culture, with no fixed decimal places.
             var amt = entity.Amount is { } a ? $" ¥{a}" : "";
-            var due = entity.DueAt is { } d ? $" 截止 {TimeZoneInfo.ConvertTime(d, ResolveTz()):MM-dd HH:mm}" : "";
-            var reply = $"已记录 #{entity.Id} [{entity.Category}] {entity.Content}{amt}{due}";
+            var dueText = entity.DueAt is { } d ? $" 截止 {TimeZoneInfo.ConvertTime(d, ResolveTz()):MM-dd HH:mm}" : "";
+            var reply = $"已记录 #{entity.Id} [{entity.Category}] {entity.Content}{amt}{dueText}";
             await TryReplyAsync(from, reply, message.ContextToken, ct);
         }
     }
@@ -1034,7 +1034,7 @@ public sealed class MessageIngestService : IMessageIngestService
             await _reminders.CancelAsync(from, rid, ct);
 
         var updated = await _records.UpdateAsync(id, from, todoStatus: TodoStatus.Done,
-            clearLinkedReminder: true, ct: ct);
+            clearLinkedReminderId: true, ct: ct);
         return updated is null
             ? $"完成失败 #{id}"
             : $"已完成待办 #{id} {updated.Content}";
@@ -1177,7 +1177,7 @@ public sealed class MessageIngestService : IMessageIngestService
 
         var (fromUtc, toUtc, label) = ResolvePeriod(periodPart);
         var rows = await _records.ListAsync(from, 30,
-            fromUtc: fromUtc, toUtc: toUtc, keyword: keyword, ct: ct);
+            fromInclusive: fromUtc, toExclusive: toUtc, contentContains: keyword, ct: ct);
 
         if (rows.Count == 0)
             return string.IsNullOrWhiteSpace(keyword)
@@ -1208,7 +1208,7 @@ public sealed class MessageIngestService : IMessageIngestService
         var stats = await _records.StatsInRangeAsync(from, fromUtc, toUtc, ct);
         // Up to 40 rows are fetched, 20 are shown, and the body is cut at 1200 characters. The
         // totals in the header come from StatsInRangeAsync, not from these rows.
-        var rows = await _records.ListAsync(from, 40, fromUtc: fromUtc, toUtc: toUtc, ct: ct);
+        var rows = await _records.ListAsync(from, 40, fromInclusive: fromUtc, toExclusive: toUtc, ct: ct);
 
         var lines = rows.Take(20).Select(r =>
         {
