@@ -69,30 +69,38 @@ public sealed class RecordBotOptions
     public const string SectionName = "RecordBot";
 
     /// <summary>
-    /// The optional members here are nullable because each may be missing from the configuration.
+    /// Every member has a built-in default, so a key left out of the configuration still gets a
+    /// working value. A list given in configuration is appended to the built-in one.
     /// </summary>
-    public string? WebhookToken { get; set; }
-    public List<string>? AllowedUserIds { get; set; }
-    public bool ReplyOnRecord { get; set; }
-    public string? MediaDir { get; set; }
+    public string WebhookToken { get; set; } = "";
+    public List<string> AllowedUserIds { get; set; } = [];
+    public bool ReplyOnRecord { get; set; } = true;
+    public string MediaDir { get; set; } = "data/media";
 
     /// <summary>SQLite 连接串；相对路径相对进程工作目录。</summary>
-    public string? ConnectionString { get; set; }
+    public string ConnectionString { get; set; } = "Data Source=data/recordbot.db";
 
     /// <summary>每日备份目录；相对路径相对仓库根；空则不备份。</summary>
-    public string? BackupDir { get; set; }
+    public string BackupDir { get; set; } = "data/backups";
 
     /// <summary>两次自动备份的最小间隔（小时）。</summary>
-    public int BackupIntervalHours { get; set; }
+    public int BackupIntervalHours { get; set; } = 24;
 
     /// <summary>备份最多保留份数，超出删老的。</summary>
-    public int BackupKeepCount { get; set; }
+    public int BackupKeepCount { get; set; } = 7;
 
-    public List<CategoryRule>? Categories { get; set; }
-    public string? DefaultTextCategory { get; set; }
-    public string? DefaultImageCategory { get; set; }
+    /// <summary>按顺序匹配，先命中的关键词决定分类。</summary>
+    public List<CategoryRule> Categories { get; set; } =
+    [
+        new() { Name = "支出", Keywords = ["支出", "买了", "花了", "消费", "付款"] },
+        new() { Name = "收入", Keywords = ["收入", "工资", "到账", "收款"] },
+        new() { Name = "待办", Keywords = ["待办", "提醒", "todo"] },
+        new() { Name = "笔记", Keywords = ["笔记", "备忘"] },
+    ];
+    public string DefaultTextCategory { get; set; } = "笔记";
+    public string DefaultImageCategory { get; set; } = "图片";
 
-    public string? TimeZoneId { get; set; }
+    public string TimeZoneId { get; set; } = "Asia/Shanghai";
 }
 
 public sealed class CategoryRule
