@@ -26,7 +26,7 @@ public class GrokImageEndpointTests
     [InlineData(
         "",
         false,
-        "https://jalvolia.xyz/v1/images/generations")]
+        "https://image-gateway.example/v1/images/generations")]
     public void ResolveImagesEndpoint_Works(string baseUrl, bool edits, string expected)
     {
         var uri = GrokImageClient.ResolveImagesEndpoint(baseUrl, edits);

@@ -16,7 +16,7 @@ public class PendingDrawCoordinatorTests
     public async Task CompleteWaitWithImage_UnblocksWaiter_WithoutCancelRace()
     {
         var coordinator = new PendingDrawCoordinator();
-        var (_, imageTask) = coordinator.BeginWait("u1", "改成水彩");
+        var (_, imageTask) = coordinator.BeginWait("u1", "改成水彩", "ctx-u1");
 
         var bytes = new byte[] { 1, 2, 3 };
         var job = coordinator.TryCompleteWaitWithImage("u1", bytes);
@@ -38,7 +38,7 @@ public class PendingDrawCoordinatorTests
     public async Task CompleteAfterWhenAnyStarted_StillYieldsBytes()
     {
         var coordinator = new PendingDrawCoordinator();
-        var (_, imageTask) = coordinator.BeginWait("u2", "一只猫");
+        var (_, imageTask) = coordinator.BeginWait("u2", "一只猫", "ctx-u2");
 
         // 先开始等待，稍后再送来图片。
         var waiterTask = Task.WhenAny(imageTask, Task.Delay(TimeSpan.FromSeconds(2)));

@@ -45,7 +45,7 @@ public class ReminderTimeParserTests
         Assert.Equal(day, r.FireAtLocal.Day);
         Assert.Equal(hour, r.FireAtLocal.Hour);
         Assert.Equal(minute, r.FireAtLocal.Minute);
-        Assert.Equal(Data.ReminderRecurrence.OneTime, r.Recurrence);
+        Assert.Equal(Data.ReminderRecurrence.None, r.Recurrence);
     }
 
     /// <summary>
