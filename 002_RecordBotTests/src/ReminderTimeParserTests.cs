@@ -87,6 +87,31 @@ public class ReminderTimeParserTests
         Assert.Equal(50, r.FireAtLocal.Minute);
     }
 
+    /// <summary>
+    /// At 20:00 a time earlier today is refused when the text says 今天, while a bare time moves
+    /// to tomorrow.
+    /// </summary>
+    [Fact]
+    public void TryParseLocal_PastTimeToday_IsRefused_BareTimeMovesToTomorrow()
+    {
+        Assert.False(ReminderParser.TryParseLocal("提醒我今天8点打卡", Now, out var refused));
+        Assert.False(refused.Ok);
+
+        Assert.True(ReminderParser.TryParseLocal("8点提醒我打卡", Now, out var bare));
+        Assert.Equal(new DateTimeOffset(2026, 10, 16, 8, 0, 0, TimeSpan.FromHours(8)), bare.FireAtLocal);
+    }
+
+    /// <summary>
+    /// A month-day already past this year means next year; with no clock time it fires at 09:00.
+    /// </summary>
+    [Fact]
+    public void TryParseLocal_MonthDayBeforeToday_RollsToNextYear()
+    {
+        Assert.True(ReminderParser.TryParseLocal("提醒我3月1日交税", Now, out var r));
+        Assert.Equal(new DateTimeOffset(2027, 3, 1, 9, 0, 0, TimeSpan.FromHours(8)), r.FireAtLocal);
+        Assert.Contains("交税", r.Content);
+    }
+
     [Theory]
     [InlineData("六", 6)]
     [InlineData("十", 10)]
