@@ -122,8 +122,9 @@ public sealed class ModelBotFactory : BotFactory
 
 /// <summary>
 /// Plays the gateway and the model services for the tests: keeps every request, hands out media
-/// from <see cref="Media"/>, answers chat with <see cref="ChatReply"/> and classification with
-/// <see cref="Classification"/>, and draws <see cref="Png"/>.
+/// from <see cref="Media"/>, answers chat with 「答：」 and the user's text, classification with
+/// <see cref="Classification"/>, and draws <see cref="Png"/>. A send whose text holds 坏掉 fails
+/// with HTTP 500.
 /// </summary>
 public sealed class RecordingHandler : HttpMessageHandler
 {
@@ -134,11 +135,6 @@ public sealed class RecordingHandler : HttpMessageHandler
     public ConcurrentDictionary<string, byte[]> Media { get; } = new();
 
     public string Classification { get; set; } = """{"category":"笔记","content":"","amount":null,"dueDate":null}""";
-
-    public Func<string, string> ChatReply { get; set; } = text => "答：" + text;
-
-    /// <summary>Sends whose text holds this word fail with HTTP 500.</summary>
-    public string FailWord { get; set; } = "坏掉";
 
     public List<JsonNode> Sent(string user) => Requests
         .Where(r => r.Request.RequestUri!.AbsolutePath == "/messages/send")
@@ -161,7 +157,7 @@ public sealed class RecordingHandler : HttpMessageHandler
         var path = request.RequestUri!.AbsolutePath;
 
         if (path == "/messages/send")
-            return ((string?)JsonNode.Parse(body)!["items"]![0]!["text"])?.Contains(FailWord) == true
+            return ((string?)JsonNode.Parse(body)!["items"]![0]!["text"])?.Contains("坏掉") == true
                 ? new HttpResponseMessage(HttpStatusCode.InternalServerError)
                 : Json(new { ok = true });
         if (path == "/media/download")
@@ -178,7 +174,7 @@ public sealed class RecordingHandler : HttpMessageHandler
             var system = (string?)messages[0]!["content"] ?? "";
             var last = messages[^1]!["content"]!;
             var text = last is JsonArray parts ? (string?)parts[^1]!["text"] : (string?)last;
-            var content = system.Contains("可选 category") ? Classification : ChatReply(text ?? "");
+            var content = system.Contains("可选 category") ? Classification : "答：" + text;
             return Json(new { choices = new[] { new { message = new { role = "assistant", content } } } });
         }
         if (path.EndsWith("/multimodal-generation/generation", StringComparison.Ordinal))

@@ -28,7 +28,6 @@ public sealed class ReminderService(AppDbContext db) : IReminderService
             Recurrence = recurrence,
             ContextToken = contextToken,
             SourceMessageId = sourceMessageId,
-            CreatedAt = DateTimeOffset.UtcNow,
         };
         db.Reminders.Add(row);
         await db.SaveChangesAsync(ct);
