@@ -161,35 +161,44 @@ static (string Text, bool HasImage) ReadUserContent(JsonNode? content)
     return ((string?)content ?? "", false);
 }
 
-// The classification prompt lists its categories after 「可选 category…:」, joined by 、.
+// The classification prompt lists its categories after 「可选 category…:」, joined by 、. For 支出
+// and 收入 the amount is the last number outside a YYYY-MM-DD date; the content drops a leading
+// category word (with or without #).
 static string Classify(string system, string text)
 {
     var line = system.Split('\n').First(l => l.Contains("可选 category"));
     var categories = line[(line.IndexOf(':') + 1)..].Split('、', StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries);
+    var category = categories.FirstOrDefault(c => text.Contains(c)) ?? "笔记";
     var date = Regex.Match(text, @"\d{4}-\d{2}-\d{2}");
+    var number = Regex.Matches(Regex.Replace(text, @"\d{4}-\d{2}-\d{2}", " "), @"\d+(?:\.\d+)?").LastOrDefault();
+    var content = Regex.Replace(text.Trim(), $@"^#?{Regex.Escape(category)}\s*", "");
     return JsonSerializer.Serialize(new
     {
-        category = categories.FirstOrDefault(c => text.Contains(c)) ?? "笔记",
-        content = text,
-        amount = (decimal?)null,
+        category,
+        content = content.Length > 0 ? content : text,
+        amount = category is "支出" or "收入" && number is not null
+            ? decimal.Parse(number.Value, System.Globalization.CultureInfo.InvariantCulture)
+            : (decimal?)null,
         dueDate = date.Success ? date.Value : null,
     });
 }
 
-// The reminder prompt gives the local time with its offset; a YYYY-MM-DD HH:mm in the text is the
-// firing time in that offset.
+// The reminder prompt gives the local time with its offset; a YYYY-MM-DD date in the text, with an
+// optional HH:mm (09:00 without one), is the firing time in that offset.
 static string ParseReminder(string system, string text)
 {
-    var when = Regex.Match(text, @"(?<date>\d{4}-\d{2}-\d{2})\s*(?<h>\d{1,2}):(?<m>\d{2})");
+    var when = Regex.Match(text, @"(?<date>\d{4}-\d{2}-\d{2})(?:\s*(?<h>\d{1,2}):(?<m>\d{2}))?");
     if (!when.Success)
-        return JsonSerializer.Serialize(new { ok = false, reason = "没找到具体时间，请写成 YYYY-MM-DD HH:mm" });
+        return JsonSerializer.Serialize(new { ok = false, reason = "没找到具体日期，请写成 YYYY-MM-DD 或 YYYY-MM-DD HH:mm" });
 
     var offset = Regex.Match(system, @"当前本地时间：\S+ \S+ (?<o>[+-]\d{2}:\d{2})").Groups["o"].Value;
     return JsonSerializer.Serialize(new
     {
         ok = true,
         content = text.Remove(when.Index, when.Length).Replace("提醒我", "").Trim(),
-        fireAt = $"{when.Groups["date"].Value}T{int.Parse(when.Groups["h"].Value):00}:{when.Groups["m"].Value}:00{offset}",
+        fireAt = when.Groups["h"].Success
+            ? $"{when.Groups["date"].Value}T{int.Parse(when.Groups["h"].Value):00}:{when.Groups["m"].Value}:00{offset}"
+            : $"{when.Groups["date"].Value}T09:00:00{offset}",
         recurrence = "none",
     });
 }
