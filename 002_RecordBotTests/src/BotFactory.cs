@@ -123,7 +123,7 @@ public sealed class ModelBotFactory : BotFactory
 /// <summary>
 /// Plays the gateway and the model services for the tests: keeps every request, hands out media
 /// from <see cref="Media"/>, answers chat with 「答：」 and the user's text, classification with
-/// <see cref="Classification"/>, and draws <see cref="Png"/>. A send whose text holds 坏掉 fails
+/// <see cref="Classification"/>, the reminder prompt with <see cref="Reminder"/>, and draws <see cref="Png"/>. A send whose text holds 坏掉 fails
 /// with HTTP 500.
 /// </summary>
 public sealed class RecordingHandler : HttpMessageHandler
@@ -135,6 +135,8 @@ public sealed class RecordingHandler : HttpMessageHandler
     public ConcurrentDictionary<string, byte[]> Media { get; } = new();
 
     public string Classification { get; set; } = """{"category":"笔记","content":"","amount":null,"dueDate":null}""";
+
+    public string Reminder { get; set; } = """{"ok":false,"content":null,"fireAt":null,"recurrence":"none","reason":"哪天？"}""";
 
     public List<JsonNode> Sent(string user) => Requests
         .Where(r => r.Request.RequestUri!.AbsolutePath == "/messages/send")
@@ -174,7 +176,9 @@ public sealed class RecordingHandler : HttpMessageHandler
             var system = (string?)messages[0]!["content"] ?? "";
             var last = messages[^1]!["content"]!;
             var text = last is JsonArray parts ? (string?)parts[^1]!["text"] : (string?)last;
-            var content = system.Contains("可选 category") ? Classification : "答：" + text;
+            var content = system.Contains("可选 category") ? Classification
+                : system.Contains("你是提醒助手") ? Reminder
+                : "答：" + text;
             return Json(new { choices = new[] { new { message = new { role = "assistant", content } } } });
         }
         if (path.EndsWith("/multimodal-generation/generation", StringComparison.Ordinal))

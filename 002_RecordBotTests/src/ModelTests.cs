@@ -29,6 +29,27 @@ public class ModelTests(ModelBotFactory bot) : IClassFixture<ModelBotFactory>
     }
 
     [Fact]
+    public async Task Reminder_TheModelsAnswerMakesTheReminder_ItsRefusalIsTold()
+    {
+        var day = DateOnly.FromDateTime(DateTime.UtcNow).AddDays(10);
+        bot.Handler.Reminder = $$"""{"ok":true,"content":"开会","fireAt":"{{day:yyyy-MM-dd}}T15:30:00+08:00","recurrence":"none"}""";
+
+        var reply = await bot.SayAsync("erin", "提醒我下周一开会");
+        Assert.StartsWith($"好的，我会在 {day:yyyy-MM-dd} 15:30 提醒你：开会", reply);
+        var ask = bot.Handler.BodiesTo("/chat/completions")[^1]["messages"]!;
+        Assert.Contains("你是提醒助手", (string?)ask[0]!["content"]);
+        Assert.Equal("提醒我下周一开会", (string?)ask[1]!["content"]);
+        var reminder = await bot.ReminderAsync(BotFactory.IdFrom(reply));
+        Assert.Equal("开会", reminder.GetProperty("content").GetString());
+        Assert.Equal("Pending", reminder.GetProperty("status").GetString());
+        Assert.Equal(new DateTimeOffset(day.ToDateTime(new TimeOnly(15, 30)), TimeSpan.FromHours(8)),
+            reminder.GetProperty("fireAt").GetDateTimeOffset());
+
+        bot.Handler.Reminder = """{"ok":false,"content":null,"fireAt":null,"recurrence":"none","reason":"下周一是哪天？"}""";
+        Assert.Equal("下周一是哪天？", await bot.SayAsync("erin", "提醒我下周一开会"));
+    }
+
+    [Fact]
     public async Task Chat_SendsHistoryAndPicture_OnlineModeSetsSearch()
     {
         bot.Handler.Media["chat-img"] = RecordingHandler.Png;
