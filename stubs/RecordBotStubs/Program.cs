@@ -171,11 +171,10 @@ static string Classify(string system, string text)
     var category = categories.FirstOrDefault(c => text.Contains(c)) ?? "笔记";
     var date = Regex.Match(text, @"\d{4}-\d{2}-\d{2}");
     var number = Regex.Matches(Regex.Replace(text, @"\d{4}-\d{2}-\d{2}", " "), @"\d+(?:\.\d+)?").LastOrDefault();
-    var content = Regex.Replace(text.Trim(), $@"^#?{Regex.Escape(category)}\s*", "");
     return JsonSerializer.Serialize(new
     {
         category,
-        content = content.Length > 0 ? content : text,
+        content = Regex.Replace(text.Trim(), $@"^#?{Regex.Escape(category)}\s*", ""),
         amount = category is "支出" or "收入" && number is not null
             ? decimal.Parse(number.Value, System.Globalization.CultureInfo.InvariantCulture)
             : (decimal?)null,
@@ -192,13 +191,12 @@ static string ParseReminder(string system, string text)
         return JsonSerializer.Serialize(new { ok = false, reason = "没找到具体日期，请写成 YYYY-MM-DD 或 YYYY-MM-DD HH:mm" });
 
     var offset = Regex.Match(system, @"当前本地时间：\S+ \S+ (?<o>[+-]\d{2}:\d{2})").Groups["o"].Value;
+    var time = when.Groups["h"].Success ? $"{int.Parse(when.Groups["h"].Value):00}:{when.Groups["m"].Value}" : "09:00";
     return JsonSerializer.Serialize(new
     {
         ok = true,
         content = text.Remove(when.Index, when.Length).Replace("提醒我", "").Trim(),
-        fireAt = when.Groups["h"].Success
-            ? $"{when.Groups["date"].Value}T{int.Parse(when.Groups["h"].Value):00}:{when.Groups["m"].Value}:00{offset}"
-            : $"{when.Groups["date"].Value}T09:00:00{offset}",
+        fireAt = $"{when.Groups["date"].Value}T{time}:00{offset}",
         recurrence = "none",
     });
 }
