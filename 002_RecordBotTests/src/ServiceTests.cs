@@ -2,6 +2,8 @@ using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
 using Microsoft.Data.Sqlite;
+using Microsoft.Extensions.DependencyInjection;
+using RecordBot.Data;
 using Xunit;
 
 namespace RecordBot.Tests;
@@ -75,15 +77,26 @@ public class ServiceTests(BotFactory bot) : IClassFixture<BotFactory>
     {
         await bot.SayAsync("carol", "支出 咖啡, 加奶 18");
         await bot.SayAsync("carol", "收入 工资 5000");
+        // 500 newer rows: the totals and the export still cover the two above.
+        using (var scope = bot.Services.CreateScope())
+        {
+            var db = scope.ServiceProvider.GetRequiredService<AppDbContext>();
+            db.Records.AddRange(Enumerable.Range(0, 500).Select(i => new RecordEntity
+            {
+                MessageId = "bulk" + i, FromUserId = "carol", Category = "支出", Content = "茶 1", Amount = 1m,
+                CreatedAt = DateTimeOffset.UtcNow,
+            }));
+            await db.SaveChangesAsync();
+        }
 
         var stats = await bot.GetJsonAsync("/records/stats?userId=carol&period=day");
-        Assert.Equal(2, stats.GetProperty("count").GetInt32());
-        Assert.Equal(18m, stats.GetProperty("expense").GetDecimal());
+        Assert.Equal(502, stats.GetProperty("count").GetInt32());
+        Assert.Equal(518m, stats.GetProperty("expense").GetDecimal());
         Assert.Equal(5000m, stats.GetProperty("income").GetDecimal());
 
         var daily = (await bot.GetJsonAsync("/records/stats/daily?userId=carol&days=3")).EnumerateArray().ToList();
         Assert.Equal(3, daily.Count);
-        Assert.Equal(2, daily[^1].GetProperty("count").GetInt32());
+        Assert.Equal(502, daily[^1].GetProperty("count").GetInt32());
 
         var res = await bot.CreateClient().GetAsync("/export/records?userId=carol");
         Assert.Equal("text/csv", res.Content.Headers.ContentType!.MediaType);

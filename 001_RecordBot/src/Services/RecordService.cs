@@ -106,9 +106,9 @@ public sealed class RecordService : IRecordService
         TodoStatus? todoStatus = null,
         CancellationToken ct = default)
     {
-        // Keeps take between 1 and 500, so a zero or negative value returns one row and a larger
-        // value returns at most 500.
-        take = Math.Clamp(take, 1, 500);
+        // A zero or negative take returns one row. The API and the chat commands pass their own
+        // limits; the totals and the export pass int.MaxValue to cover every row in their range.
+        take = Math.Max(take, 1);
         IQueryable<RecordEntity> q = _db.Records.AsNoTracking().AsQueryable();
         // A blank userId applies no owner filter, so rows from every user are returned.
         if (!string.IsNullOrWhiteSpace(userId))
@@ -136,9 +136,9 @@ public sealed class RecordService : IRecordService
     public async Task<RecordStats> StatsInRangeAsync(string userId, DateTimeOffset fromInclusive,
         DateTimeOffset toExclusive, CancellationToken ct = default)
     {
-        // Totals come from at most the 500 newest rows in the range. Count is the number of rows,
-        // and rows without an Amount still count.
-        var rows = await ListAsync(userId, 500, null, fromInclusive, toExclusive, null, null, ct);
+        // Totals come from every row in the range. Count is the number of rows, and rows without an
+        // Amount still count.
+        var rows = await ListAsync(userId, int.MaxValue, null, fromInclusive, toExclusive, null, null, ct);
         var expense = rows.Where(x => x.Category == "支出" && x.Amount is not null).Sum(x => x.Amount!.Value);
         var income = rows.Where(x => x.Category == "收入" && x.Amount is not null).Sum(x => x.Amount!.Value);
         return new RecordStats(rows.Count, expense, income);
@@ -156,7 +156,7 @@ public sealed class RecordService : IRecordService
     public async Task<IReadOnlyList<DailyStatPoint>> DailyStatsAsync(string userId, DateTimeOffset fromInclusive,
         DateTimeOffset toExclusive, TimeZoneInfo tz, CancellationToken ct = default)
     {
-        var rows = await ListAsync(userId, 500, null, fromInclusive, toExclusive, null, null, ct);
+        var rows = await ListAsync(userId, int.MaxValue, null, fromInclusive, toExclusive, null, null, ct);
         // Rows are grouped by their local calendar day in tz, using the same key format as the
         // loop below, so each key matches one point.
         var dict = rows.GroupBy(x => TimeZoneInfo.ConvertTime(x.CreatedAt, tz).ToString("yyyy-MM-dd", CultureInfo.InvariantCulture))
@@ -186,8 +186,8 @@ public sealed class RecordService : IRecordService
     public async Task<string> ExportCsvAsync(string userId, DateTimeOffset? fromInclusive, DateTimeOffset? toExclusive,
         string? category, CancellationToken ct = default)
     {
-        // Export takes the 500 newest matching rows and then writes them oldest first.
-        var rows = await ListAsync(userId, 500, category, fromInclusive, toExclusive, null, null, ct);
+        // Export takes every matching row and writes them oldest first.
+        var rows = await ListAsync(userId, int.MaxValue, category, fromInclusive, toExclusive, null, null, ct);
         var sb = new StringBuilder();
         sb.AppendLine("Id,CreatedAt,FromUserId,Category,ContentType,Content,Amount,TodoStatus,DueAt,MediaPath");
         foreach (var r in rows.OrderBy(x => x.CreatedAt))
