@@ -19,6 +19,7 @@ public class ReminderTimeParserTests
     [Theory]
     [InlineData("提醒我明天8点50打卡", true, "打卡", 16, 8, 50)]
     [InlineData("提醒我明天08:50打卡", true, "打卡", 16, 8, 50)]
+    [InlineData("提醒我明天８点５０打卡", true, "打卡", 16, 8, 50)]
     [InlineData("叫我明天9点开会", true, "开会", 16, 9, 0)]
     [InlineData("提醒我后天10点半出门", true, "出门", 17, 10, 30)]
     [InlineData("提醒我30分钟后喝水", true, "喝水", 15, 20, 30)]

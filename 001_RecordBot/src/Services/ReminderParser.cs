@@ -36,8 +36,9 @@ public sealed partial class ReminderParser : IReminderParser
         var tz = ResolveTimeZone(_recordOptions.Value.TimeZoneId);
         var nowLocal = TimeZoneInfo.ConvertTime(DateTimeOffset.UtcNow, tz);
 
-        // Local rules run first, so the model is only called for text they cannot read.
-        if (TryParseLocal(text, nowLocal, out var local))
+        // Local rules run first, so the model is only called for text they cannot read. A refusal
+        // that carries its own hint, such as a daily reminder without a time, is answered as is.
+        if (TryParseLocal(text, nowLocal, out var local) || local.Error is not null)
             return local;
 
         // With the model switched off or no key set, the user gets the same hint as when the model
@@ -116,7 +117,7 @@ public sealed partial class ReminderParser : IReminderParser
         // a repeat word was present.
         if (rel.Success)
         {
-            var n = int.Parse(rel.Groups["n"].Value, System.Globalization.CultureInfo.InvariantCulture);
+            var n = ParseDigits(rel.Groups["n"].Value);
             var unit = rel.Groups["unit"].Value;
             var fireAt = unit.StartsWith('分')
                 ? nowLocal.AddMinutes(n)
@@ -248,6 +249,10 @@ public sealed partial class ReminderParser : IReminderParser
         return s.Length > 2 ? false : false;
     }
 
+    /// <summary>\d also matches full-width digits such as ８, which int.Parse refuses.</summary>
+    private static int ParseDigits(string digits) =>
+        digits.Aggregate(0, (n, c) => checked(n * 10 + (int)char.GetNumericValue(c)));
+
     private static bool IsBareTimeOnly(string raw) =>
         !raw.Contains("明天", StringComparison.Ordinal)
         && !raw.Contains("后天", StringComparison.Ordinal)
@@ -289,8 +294,8 @@ public sealed partial class ReminderParser : IReminderParser
         var md = MonthDayRegex().Match(raw);
         if (md.Success)
         {
-            var month = int.Parse(md.Groups["m"].Value, System.Globalization.CultureInfo.InvariantCulture);
-            var dim = int.Parse(md.Groups["d"].Value, System.Globalization.CultureInfo.InvariantCulture);
+            var month = ParseDigits(md.Groups["m"].Value);
+            var dim = ParseDigits(md.Groups["d"].Value);
             var year = nowLocal.Year;
             try
             {
@@ -336,8 +341,8 @@ public sealed partial class ReminderParser : IReminderParser
         var colon = TimeColonRegex().Match(text);
         if (colon.Success)
         {
-            hour = int.Parse(colon.Groups["h"].Value, System.Globalization.CultureInfo.InvariantCulture);
-            minute = int.Parse(colon.Groups["m"].Value, System.Globalization.CultureInfo.InvariantCulture);
+            hour = ParseDigits(colon.Groups["h"].Value);
+            minute = ParseDigits(colon.Groups["m"].Value);
             // The evening shift is applied before the range check, so 晚上8点 gives 20:00.
             ApplyDayPart(text, ref hour);
             if (hour is < 0 or > 23 || minute is < 0 or > 59) return false;
@@ -348,11 +353,11 @@ public sealed partial class ReminderParser : IReminderParser
         var zh = TimeCnRegex().Match(text);
         if (zh.Success)
         {
-            hour = int.Parse(zh.Groups["h"].Value, System.Globalization.CultureInfo.InvariantCulture);
+            hour = ParseDigits(zh.Groups["h"].Value);
             if (zh.Groups["half"].Success)
                 minute = 30;
             else if (zh.Groups["m"].Success)
-                minute = int.Parse(zh.Groups["m"].Value, System.Globalization.CultureInfo.InvariantCulture);
+                minute = ParseDigits(zh.Groups["m"].Value);
             else
                 minute = 0;
             ApplyDayPart(text, ref hour);
