@@ -26,6 +26,7 @@ public sealed class LlmRuntimeSettings : ILlmRuntimeSettings
     private readonly IOptions<RecordBotOptions> _recordOptions;
     private readonly ILogger<LlmRuntimeSettings> _logger;
     private readonly object _gate = new();
+    private readonly SemaphoreSlim _saveGate = new(1, 1);
     private string? _overrideModel;
 
     public LlmRuntimeSettings(
@@ -86,11 +87,20 @@ public sealed class LlmRuntimeSettings : ILlmRuntimeSettings
             throw new ArgumentException("模型名无效。");
 
         // The override is set before the file is written, so if PersistAsync throws, the new model
-        // stays active until restart but is not saved.
-        lock (_gate)
-            _overrideModel = trimmed;
+        // stays active until restart but is not saved. One change at a time sets and saves, so the
+        // saved model is the active one.
+        await _saveGate.WaitAsync(ct);
+        try
+        {
+            lock (_gate)
+                _overrideModel = trimmed;
 
-        await PersistAsync(trimmed, ct);
+            await PersistAsync(trimmed, ct);
+        }
+        finally
+        {
+            _saveGate.Release();
+        }
         _logger.LogInformation("LLM model switched to {Model}", trimmed);
     }
 
