@@ -149,6 +149,22 @@ public class Program
         app.UseDefaultFiles();
         app.UseStaticFiles();
 
+        // When a webhook token is set, the admin API wants it too, in the same header or query.
+        app.Use(async (context, next) =>
+        {
+            var expected = context.RequestServices
+                .GetRequiredService<Microsoft.Extensions.Options.IOptions<RecordBotOptions>>().Value.WebhookToken;
+            if (!string.IsNullOrWhiteSpace(expected)
+                && new[] { "/admin", "/records", "/export", "/reminders" }.Any(p => context.Request.Path.StartsWithSegments(p))
+                && !string.Equals(context.Request.Headers["X-Record-Token"].FirstOrDefault(), expected, StringComparison.Ordinal)
+                && !string.Equals(context.Request.Query["token"].FirstOrDefault(), expected, StringComparison.Ordinal))
+            {
+                context.Response.StatusCode = StatusCodes.Status401Unauthorized;
+                return;
+            }
+            await next();
+        });
+
         app.MapGet("/health", (ILlmRuntimeSettings llm) =>
             Results.Ok(new { ok = true, service = "record-bot", llm = llm.EffectiveModel, canSeeImages = llm.CanSeeImages }));
 
@@ -385,7 +401,7 @@ public class Program
             var path = await backup.RunBackupAsync();
             return path is null
                 ? Results.Json(new { ok = false, error = "backup failed" }, statusCode: 500)
-                : Results.Ok(new { ok = true, path });
+                : Results.Ok(new { ok = true, path = Path.GetFileName(path) });
         });
 
         app.MapGet("/reminders", async (IReminderService reminders, string? userId, int take = 50) =>

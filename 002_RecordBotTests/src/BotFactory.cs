@@ -52,15 +52,20 @@ public class BotFactory : WebApplicationFactory<Program>
             o.HttpMessageHandlerBuilderActions.Add(b => b.PrimaryHandler = Handler)));
     }
 
+    /// <summary>Every client sends the token, as the gateway and the admin do.</summary>
+    protected override void ConfigureClient(HttpClient client)
+    {
+        base.ConfigureClient(client);
+        client.DefaultRequestHeaders.Add("X-Record-Token", Token);
+    }
+
     /// <summary>Posts one message as the gateway does, with a new message id.</summary>
     public Task<HttpResponseMessage> PostAsync(string user, params object[] items) =>
         PostAsync(user, Guid.NewGuid().ToString("N"), items);
 
     public Task<HttpResponseMessage> PostAsync(string user, string messageId, params object[] items)
     {
-        var client = CreateClient();
-        client.DefaultRequestHeaders.Add("X-Record-Token", Token);
-        return client.PostAsJsonAsync("/webhook/weixin", new
+        return CreateClient().PostAsJsonAsync("/webhook/weixin", new
         {
             message_id = messageId,
             from_user_id = user,

@@ -31,6 +31,7 @@ public class ServiceTests(BotFactory bot) : IClassFixture<BotFactory>
         Assert.Equal("ctx-alice", (string?)bot.Handler.Sent("alice")[^1]["context_token"]);
 
         var client = bot.CreateClient();
+        client.DefaultRequestHeaders.Remove("X-Record-Token");
         var body = new { message_id = 7, from_user_id = "alice", item_list = new[] { BotFactory.Text("午饭 30") } };
         Assert.Equal(HttpStatusCode.Unauthorized, (await client.PostAsJsonAsync("/webhook/weixin", body)).StatusCode);
         Assert.Equal(HttpStatusCode.Unauthorized, (await client.PostAsJsonAsync("/webhook/weixin?token=wrong", body)).StatusCode);
@@ -128,6 +129,11 @@ public class ServiceTests(BotFactory bot) : IClassFixture<BotFactory>
         Assert.Equal(HttpStatusCode.BadRequest, empty.StatusCode);
         Assert.Contains("model required", await empty.Content.ReadAsStringAsync());
 
+        var stranger = bot.CreateClient();
+        stranger.DefaultRequestHeaders.Remove("X-Record-Token");
+        var refused = await stranger.PutAsJsonAsync("/admin/llm", new { model = "qwen-turbo" });
+        Assert.Equal(HttpStatusCode.Unauthorized, refused.StatusCode);
+
         var put = await client.PutAsJsonAsync("/admin/llm", new { model = "qwen3.5-omni-plus" });
         Assert.Equal(HttpStatusCode.OK, put.StatusCode);
         var now = await bot.GetJsonAsync("/admin/llm");
@@ -140,10 +146,16 @@ public class ServiceTests(BotFactory bot) : IClassFixture<BotFactory>
     public async Task Backup_WritesCopyOfDatabase()
     {
         await bot.SayAsync("erin", "笔记 备份前的一条");
-        var res = await bot.CreateClient().PostAsync("/admin/backup", null);
-        var path = (await res.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("path").GetString()!;
+        var stranger = bot.CreateClient();
+        stranger.DefaultRequestHeaders.Remove("X-Record-Token");
+        Assert.Equal(HttpStatusCode.Unauthorized, (await stranger.PostAsync("/admin/backup", null)).StatusCode);
 
-        using var copy = new SqliteConnection($"Data Source={Path.Combine(path, "records.db")};Mode=ReadOnly;Pooling=False");
+        var res = await bot.CreateClient().PostAsync("/admin/backup", null);
+        var name = (await res.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("path").GetString()!;
+        Assert.False(Path.IsPathRooted(name));
+
+        var backup = Path.Combine(bot.DataDir, "backups", name, "records.db");
+        using var copy = new SqliteConnection($"Data Source={backup};Mode=ReadOnly;Pooling=False");
         copy.Open();
         using var cmd = copy.CreateCommand();
         cmd.CommandText = "SELECT COUNT(*) FROM records WHERE FromUserId = 'erin'";
