@@ -52,7 +52,10 @@ public class BotFactory : WebApplicationFactory<Program>
             o.HttpMessageHandlerBuilderActions.Add(b => b.PrimaryHandler = Handler)));
     }
 
-    /// <summary>Every client sends the token, as the gateway and the admin do.</summary>
+    /// <summary>
+    /// Every client from CreateClient sends the token, as the gateway and the admin do;
+    /// Server.CreateClient() gives one without it.
+    /// </summary>
     protected override void ConfigureClient(HttpClient client)
     {
         base.ConfigureClient(client);

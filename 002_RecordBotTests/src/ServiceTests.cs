@@ -30,8 +30,7 @@ public class ServiceTests(BotFactory bot) : IClassFixture<BotFactory>
         Assert.Equal(18m, row.GetProperty("amount").GetDecimal());
         Assert.Equal("ctx-alice", (string?)bot.Handler.Sent("alice")[^1]["context_token"]);
 
-        var client = bot.CreateClient();
-        client.DefaultRequestHeaders.Remove("X-Record-Token");
+        var client = bot.Server.CreateClient();
         var body = new { message_id = 7, from_user_id = "alice", item_list = new[] { BotFactory.Text("午饭 30") } };
         Assert.Equal(HttpStatusCode.Unauthorized, (await client.PostAsJsonAsync("/webhook/weixin", body)).StatusCode);
         Assert.Equal(HttpStatusCode.Unauthorized, (await client.PostAsJsonAsync("/webhook/weixin?token=wrong", body)).StatusCode);
@@ -129,9 +128,7 @@ public class ServiceTests(BotFactory bot) : IClassFixture<BotFactory>
         Assert.Equal(HttpStatusCode.BadRequest, empty.StatusCode);
         Assert.Contains("model required", await empty.Content.ReadAsStringAsync());
 
-        var stranger = bot.CreateClient();
-        stranger.DefaultRequestHeaders.Remove("X-Record-Token");
-        var refused = await stranger.PutAsJsonAsync("/admin/llm", new { model = "qwen-turbo" });
+        var refused = await bot.Server.CreateClient().PutAsJsonAsync("/admin/llm", new { model = "qwen-turbo" });
         Assert.Equal(HttpStatusCode.Unauthorized, refused.StatusCode);
 
         var put = await client.PutAsJsonAsync("/admin/llm", new { model = "qwen3.5-omni-plus" });
@@ -146,9 +143,7 @@ public class ServiceTests(BotFactory bot) : IClassFixture<BotFactory>
     public async Task Backup_WritesCopyOfDatabase()
     {
         await bot.SayAsync("erin", "笔记 备份前的一条");
-        var stranger = bot.CreateClient();
-        stranger.DefaultRequestHeaders.Remove("X-Record-Token");
-        Assert.Equal(HttpStatusCode.Unauthorized, (await stranger.PostAsync("/admin/backup", null)).StatusCode);
+        Assert.Equal(HttpStatusCode.Unauthorized, (await bot.Server.CreateClient().PostAsync("/admin/backup", null)).StatusCode);
 
         var res = await bot.CreateClient().PostAsync("/admin/backup", null);
         var name = (await res.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("path").GetString()!;
