@@ -116,10 +116,10 @@ public sealed class MessageIngestService : IMessageIngestService
         // The first item with text wins, matched by type or by a non-null TextItem. Later text
         // items are ignored. Text is checked before image, voice or file, so text plus an image
         // goes down the text path with the image attached.
-        var textItem = items.FirstOrDefault(i => i.Type == 1 || i.TextItem?.Text is not null);
+        var textItem = items.FirstOrDefault(i => i.Type == MessageItemTypes.Text || i.TextItem?.Text is not null);
         var text = textItem?.TextItem?.Text?.Trim();
 
-        var image = items.FirstOrDefault(i => i.Type == 2 || i.ImageItem is not null)?.ImageItem;
+        var image = items.FirstOrDefault(i => i.Type == MessageItemTypes.Image || i.ImageItem is not null)?.ImageItem;
 
         if (!string.IsNullOrEmpty(text))
         {
@@ -217,7 +217,7 @@ public sealed class MessageIngestService : IMessageIngestService
             return;
         }
 
-        var voice = items.FirstOrDefault(i => i.Type == 3 || i.VoiceItem is not null);
+        var voice = items.FirstOrDefault(i => i.Type == MessageItemTypes.Voice || i.VoiceItem is not null);
         if (voice?.VoiceItem is { } voiceItem)
         {
             var voiceText = voiceItem.Text?.Trim();
@@ -255,7 +255,7 @@ public sealed class MessageIngestService : IMessageIngestService
             }
         }
 
-        var file = items.FirstOrDefault(i => i.Type == 4 || i.FileItem is not null);
+        var file = items.FirstOrDefault(i => i.Type == MessageItemTypes.File || i.FileItem is not null);
         if (file?.FileItem is { } fileItem)
         {
             var name = fileItem.FileName ?? "file";
