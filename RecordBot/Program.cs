@@ -2,6 +2,7 @@ using Microsoft.AspNetCore.Http.Features;
 using Microsoft.AspNetCore.Http.Json;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.Options;
 using RecordBot.Data;
 using System.Text.Encodings.Web;
 using RecordBot.Models;
@@ -21,11 +22,11 @@ public class Program
         builder.Configuration.AddJsonFile("appsettings.local.json", optional: true, reloadOnChange: true);
         builder.Configuration.AddJsonFile($"appsettings.{builder.Environment.EnvironmentName}.local.json", optional: true, reloadOnChange: true);
 
-        builder.Services.Configure<RecordBotOptions>(builder.Configuration.GetSection("RecordBot"));
-        builder.Services.Configure<GatewayOptions>(builder.Configuration.GetSection("Gateway"));
-        builder.Services.Configure<LlmOptions>(builder.Configuration.GetSection("Llm"));
+        builder.Services.Configure<RecordBotOptions>(builder.Configuration.GetSection(RecordBotOptions.SectionName));
+        builder.Services.Configure<GatewayOptions>(builder.Configuration.GetSection(GatewayOptions.SectionName));
+        builder.Services.Configure<LlmOptions>(builder.Configuration.GetSection(LlmOptions.SectionName));
 
-        var recordOpts = builder.Configuration.GetSection("RecordBot").Get<RecordBotOptions>() ?? new RecordBotOptions();
+        var recordOpts = builder.Configuration.GetSection(RecordBotOptions.SectionName).Get<RecordBotOptions>() ?? new RecordBotOptions();
         recordOpts.MediaDir = ResolveAppPath(recordOpts.MediaDir);
         recordOpts.BackupDir = ResolveAppPath(recordOpts.BackupDir);
         recordOpts.ConnectionString = ReplaceDataSourcePath(recordOpts.ConnectionString, ResolveAppPath);
@@ -44,20 +45,20 @@ public class Program
 
         builder.Services.AddHttpClient<IGatewayClient, GatewayClient>((sp, client) =>
         {
-            var gw = sp.GetRequiredService<Microsoft.Extensions.Options.IOptions<GatewayOptions>>().Value;
+            var gw = sp.GetRequiredService<IOptions<GatewayOptions>>().Value;
             client.BaseAddress = new Uri(gw.BaseUrl.TrimEnd('/') + "/");
             client.Timeout = TimeSpan.FromMinutes(2);
         });
         builder.Services.AddHttpClient<IQwenIntentClient, QwenIntentClient>((sp, client) =>
         {
-            var llm = sp.GetRequiredService<Microsoft.Extensions.Options.IOptions<LlmOptions>>().Value;
+            var llm = sp.GetRequiredService<IOptions<LlmOptions>>().Value;
             client.BaseAddress = new Uri(llm.BaseUrl.TrimEnd('/') + "/");
             var secs = Math.Max(llm.TimeoutSeconds, llm.ImageTimeoutSeconds);
             client.Timeout = TimeSpan.FromSeconds(Math.Clamp(secs, 5, 300));
         });
         builder.Services.AddHttpClient<IGrokImageClient, GrokImageClient>((sp, client) =>
         {
-            var llm = sp.GetRequiredService<Microsoft.Extensions.Options.IOptions<LlmOptions>>().Value;
+            var llm = sp.GetRequiredService<IOptions<LlmOptions>>().Value;
             var grok = llm.GrokImage ?? new GrokImageOptions();
             var baseUrl = string.IsNullOrWhiteSpace(grok.BaseUrl) ? "https://image-proxy.example/v1" : grok.BaseUrl.Trim();
             client.BaseAddress = new Uri(baseUrl.TrimEnd('/') + "/");
@@ -133,8 +134,8 @@ public class Program
                 CREATE INDEX IF NOT EXISTS IX_records_TodoStatus ON records (TodoStatus)
                 """);
 
-            var llm = scope.ServiceProvider.GetRequiredService<Microsoft.Extensions.Options.IOptions<LlmOptions>>().Value;
-            var gw = scope.ServiceProvider.GetRequiredService<Microsoft.Extensions.Options.IOptions<GatewayOptions>>().Value;
+            var llm = scope.ServiceProvider.GetRequiredService<IOptions<LlmOptions>>().Value;
+            var gw = scope.ServiceProvider.GetRequiredService<IOptions<GatewayOptions>>().Value;
             var logger = scope.ServiceProvider.GetRequiredService<ILoggerFactory>().CreateLogger("init");
             logger.LogInformation("Record-bot ready. Llm={Llm} LlmKey={LlmKey} Gateway={Gateway} GwKey={GwKey} Db={Db}",
                 llm.Enabled, !string.IsNullOrWhiteSpace(llm.ApiKey), gw.BaseUrl, !string.IsNullOrWhiteSpace(gw.ApiKey), recordOpts.ConnectionString);
@@ -153,7 +154,7 @@ public class Program
         app.Use(async (context, next) =>
         {
             var expected = context.RequestServices
-                .GetRequiredService<Microsoft.Extensions.Options.IOptions<RecordBotOptions>>().Value.WebhookToken;
+                .GetRequiredService<IOptions<RecordBotOptions>>().Value.WebhookToken;
             if (!string.IsNullOrWhiteSpace(expected)
                 && new[] { "/admin", "/records", "/export", "/reminders" }.Any(p => context.Request.Path.StartsWithSegments(p))
                 && !string.Equals(context.Request.Headers["X-Record-Token"].FirstOrDefault(), expected, StringComparison.Ordinal)
@@ -186,7 +187,7 @@ public class Program
 
         app.MapPost("/webhook/weixin", async (
             HttpRequest request,
-            Microsoft.Extensions.Options.IOptions<RecordBotOptions> opts,
+            IOptions<RecordBotOptions> opts,
             ILoggerFactory loggerFactory) =>
         {
             var logger = loggerFactory.CreateLogger("Webhook");
@@ -255,7 +256,7 @@ public class Program
                 _ => null
             };
             var list = await records.ListAsync(userId, take, category, fromDt, toDt, q, todoFilter);
-            return Results.Ok(list.Select(r => (object)ToRecordView(r)));
+            return Results.Ok(list.Select(ToRecordView));
         });
 
         app.MapPatch("/records/{id:long}", async (
@@ -321,7 +322,7 @@ public class Program
         app.MapGet("/records/{id:long}/media", async (
             long id,
             IRecordService records,
-            Microsoft.Extensions.Options.IOptions<RecordBotOptions> opts) =>
+            IOptions<RecordBotOptions> opts) =>
         {
             var row = await records.FindByIdAsync(id);
             if (row is null || string.IsNullOrWhiteSpace(row.MediaPath))
@@ -343,7 +344,7 @@ public class Program
 
         app.MapGet("/records/stats", async (
             IRecordService records,
-            Microsoft.Extensions.Options.IOptions<RecordBotOptions> opts,
+            IOptions<RecordBotOptions> opts,
             string? userId,
             string? period) =>
         {
@@ -365,7 +366,7 @@ public class Program
 
         app.MapGet("/records/stats/daily", async (
             IRecordService records,
-            Microsoft.Extensions.Options.IOptions<RecordBotOptions> opts,
+            IOptions<RecordBotOptions> opts,
             string? userId,
             int days = 14) =>
         {
@@ -443,7 +444,7 @@ public class Program
         return Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, path));
     }
 
-    private static object ToRecordView(RecordBot.Data.RecordEntity r) => new
+    private static object ToRecordView(RecordEntity r) => new
     {
         r.Id,
         r.MessageId,
@@ -455,7 +456,7 @@ public class Program
         r.MediaPath,
         r.CreatedAt,
         r.ReceivedAt,
-        DueAt = r.DueAt,
+        r.DueAt,
         TodoStatus = r.TodoStatus.ToString(),
         r.LinkedReminderId
     };

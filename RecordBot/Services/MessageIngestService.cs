@@ -1,4 +1,5 @@
 using System.Text.Json;
+using Microsoft.Extensions.Options;
 using RecordBot.Data;
 using RecordBot.Models;
 using RecordBot.Options;
@@ -22,8 +23,8 @@ public sealed class MessageIngestService : IMessageIngestService
     private readonly DrawImageScheduler _drawScheduler;
     private readonly ILogger<MessageIngestService> _logger;
 
-    private readonly Microsoft.Extensions.Options.IOptions<RecordBotOptions> _options;
-    private readonly Microsoft.Extensions.Options.IOptions<LlmOptions> _llmOptions;
+    private readonly IOptions<RecordBotOptions> _options;
+    private readonly IOptions<LlmOptions> _llmOptions;
     private readonly ILlmRuntimeSettings _llmRuntime;
 
     public MessageIngestService(
@@ -37,8 +38,8 @@ public sealed class MessageIngestService : IMessageIngestService
         IGatewayClient gateway,
         PendingDrawCoordinator pendingDraw,
         DrawImageScheduler drawScheduler,
-        Microsoft.Extensions.Options.IOptions<RecordBotOptions> options,
-        Microsoft.Extensions.Options.IOptions<LlmOptions> llmOptions,
+        IOptions<RecordBotOptions> options,
+        IOptions<LlmOptions> llmOptions,
         ILlmRuntimeSettings llmRuntime,
         ILogger<MessageIngestService> logger)
     {
