@@ -76,15 +76,15 @@ public sealed class BackupService : BackgroundService
         var db = scope.ServiceProvider.GetRequiredService<AppDbContext>();
         await db.Database.ExecuteSqlRawAsync("PRAGMA wal_checkpoint(TRUNCATE)", ct);
 
-        var srcSchema = ExtractSqlitePath(opts.ConnectionString);
-        if (srcSchema is null || !File.Exists(srcSchema))
+        var sourceDbPath = ExtractSqlitePath(opts.ConnectionString);
+        if (sourceDbPath is null || !File.Exists(sourceDbPath))
         {
             _logger.LogWarning("Backup skipped: DB file not found");
             return null;
         }
 
         var dbDest = Path.Combine(destDir, "records.db");
-        await using (var source = new SqliteConnection($"Data Source={srcSchema}"))
+        await using (var source = new SqliteConnection($"Data Source={sourceDbPath}"))
         await using (var dest = new SqliteConnection($"Data Source={dbDest}"))
         {
             await source.OpenAsync(ct);

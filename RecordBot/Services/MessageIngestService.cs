@@ -570,7 +570,7 @@ public sealed class MessageIngestService : IMessageIngestService
         }
 
         // Unknown commands fall back to the help text.
-        var reply2 = command switch
+        var commandReply = command switch
         {
             "help" => HelpText(),
             "list" => await FormatListAsync(from, ct),
@@ -586,7 +586,7 @@ public sealed class MessageIngestService : IMessageIngestService
             _ => HelpText()
         };
 
-        await TryReplyAsync(from, reply2, contextToken, ct);
+        await TryReplyAsync(from, commandReply, contextToken, ct);
     }
 
     /// <summary>处理「画图」/「绘图」命令：可带参考图，先回复提示，再交给后台生图。</summary>
@@ -1160,8 +1160,8 @@ public sealed class MessageIngestService : IMessageIngestService
 
     private async Task<string> FormatStatsAsync(string from, CancellationToken ct)
     {
-        var (from_, to, label) = ResolvePeriod("month");
-        var stats = await _records.StatsInRangeAsync(from, from_, to, ct);
+        var (fromUtc, toUtc, label) = ResolvePeriod("month");
+        var stats = await _records.StatsInRangeAsync(from, fromUtc, toUtc, ct);
         return $"{label}：共 {stats.Count} 条\n支出 ¥{stats.Expense}\n收入 ¥{stats.Income}";
     }
 

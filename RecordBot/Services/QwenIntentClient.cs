@@ -142,11 +142,11 @@ public sealed partial class QwenIntentClient : IQwenIntentClient
                            ?? categories.FirstOrDefault()
                            ?? "笔记";
 
-            var reply = string.IsNullOrWhiteSpace(parsed.Content) ? text.Trim() : parsed.Content.Trim();
+            var summary = string.IsNullOrWhiteSpace(parsed.Content) ? text.Trim() : parsed.Content.Trim();
             var dueDate = string.IsNullOrWhiteSpace(parsed.DueDate) ? null : parsed.DueDate.Trim();
             // Amount is passed through as the model gave it. The fixed false and null fill fields
             // that this parser never sets.
-            return new ClassificationResult(category, reply, parsed.Amount, false, null, dueDate);
+            return new ClassificationResult(category, summary, parsed.Amount, false, null, dueDate);
         }
         catch (Exception ex)
         {
