@@ -86,7 +86,7 @@ public sealed class GrokImageClient : IGrokImageClient
         {
             Content = JsonContent.Create(body)
         };
-        req.Headers.Authorization = new AuthenticationHeaderValue("Bearer", grok.ApiKey!.Trim());
+        req.Headers.Authorization = new AuthenticationHeaderValue("Bearer", grok.ApiKey.Trim());
 
         HttpResponseMessage res;
         try
@@ -206,7 +206,7 @@ public sealed class GrokImageClient : IGrokImageClient
         {
             // The MIME type comes from the leading bytes, because a data URL needs one and callers
             // pass only raw bytes.
-            var mime = ImageMime(referenceImage!);
+            var mime = ImageMime(referenceImage);
             var dataUrl = "data:" + mime + ";base64," + Convert.ToBase64String(referenceImage);
             // xAI 同 model 图生图：传 image.url（base64 data URL）
             body["image"] = new Dictionary<string, object?> { ["url"] = dataUrl };
@@ -319,24 +319,24 @@ public sealed class GrokImageClient : IGrokImageClient
                 }
             }
 
-            string? msg2 = null;
-            string? code2 = null;
-            if (root.TryGetProperty("code", out var c2) && c2.ValueKind == JsonValueKind.String)
+            string? rootMessage = null;
+            string? rootCode = null;
+            if (root.TryGetProperty("code", out var codeEl) && codeEl.ValueKind == JsonValueKind.String)
             {
-                code2 = c2.GetString();
+                rootCode = codeEl.GetString();
             }
 
-            if (root.TryGetProperty("message", out var m2) && m2.ValueKind == JsonValueKind.String)
+            if (root.TryGetProperty("message", out var messageEl) && messageEl.ValueKind == JsonValueKind.String)
             {
-                msg2 = m2.GetString();
+                rootMessage = messageEl.GetString();
             }
 
-            if (string.IsNullOrWhiteSpace(code2) && string.IsNullOrWhiteSpace(msg2))
+            if (string.IsNullOrWhiteSpace(rootCode) && string.IsNullOrWhiteSpace(rootMessage))
             {
                 return null;
             }
 
-            return string.IsNullOrWhiteSpace(code2) ? msg2 : (string.IsNullOrWhiteSpace(msg2) ? code2 : $"{code2}: {msg2}");
+            return string.IsNullOrWhiteSpace(rootCode) ? rootMessage : (string.IsNullOrWhiteSpace(rootMessage) ? rootCode : $"{rootCode}: {rootMessage}");
         }
         catch (JsonException)
         {

@@ -43,8 +43,7 @@ public static partial class ImageGenPrompt
             return null;
         }
 
-        var prompt = m.Groups["prompt"].Value.Trim();
-        return prompt;
+        return m.Groups["prompt"].Value.Trim();
     }
 
     public static string? TryExtractGrok(string? text)

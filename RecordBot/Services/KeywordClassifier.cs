@@ -22,16 +22,15 @@ public sealed partial class KeywordClassifier : IClassifier
     {
         // 返回值的 Category 字段用于区分：空字符串 = 指令（Text 为指令文本），
         // 非空（如"支出"）= 文字消费记录（如"午饭 15"）。
-        var t = text.Trim();
-        if (t.Length == 0)
+        var normalized = text.Trim();
+        if (normalized.Length == 0)
             return new ClassificationResult(_options.Value.DefaultTextCategory, string.Empty, null, false, null, null);
 
         // 查询类指令
-        var cmd = DetectCommand(t);
+        var cmd = DetectCommand(normalized);
         if (cmd is not null)
-            return new ClassificationResult(string.Empty, t, null, true, cmd, null);
+            return new ClassificationResult(string.Empty, normalized, null, true, cmd, null);
 
-        var normalized = t;
         // 第一阶段：#标签自定义
         var hashMatch = HashCategoryRegex().Match(normalized);
         if (hashMatch.Success)

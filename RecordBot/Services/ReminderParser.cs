@@ -246,7 +246,7 @@ public sealed partial class ReminderParser : IReminderParser
         // Only one Chinese digit is read here. 两 counts as 2, and both 零 and 〇 count as 0.
         if (s.Length == 1 && CnDigits.TryGetValue(s[0], out var one)) { value = one; return true; }
         // 十 单独出现已在上一层；这里不支持「二五」式多位非十格式以外的混合
-        return s.Length > 2 ? false : false;
+        return false;
     }
 
     /// <summary>\d also matches full-width digits such as ８, which int.Parse refuses.</summary>
@@ -295,11 +295,11 @@ public sealed partial class ReminderParser : IReminderParser
         if (md.Success)
         {
             var month = ParseDigits(md.Groups["m"].Value);
-            var dim = ParseDigits(md.Groups["d"].Value);
+            var dayOfMonth = ParseDigits(md.Groups["d"].Value);
             var year = nowLocal.Year;
             try
             {
-                day = new DateOnly(year, month, dim);
+                day = new DateOnly(year, month, dayOfMonth);
             }
             catch
             {
