@@ -670,8 +670,8 @@ public sealed partial class QwenIntentClient : IQwenIntentClient
             output.TryGetProperty("choices", out var choices) &&
             choices.ValueKind == JsonValueKind.Array && choices.GetArrayLength() > 0)
         {
-            var msg = choices[0];
-            if (msg.TryGetProperty("message", out var message) &&
+            var choice = choices[0];
+            if (choice.TryGetProperty("message", out var message) &&
                 message.TryGetProperty("content", out var content) &&
                 content.ValueKind == JsonValueKind.Array)
             {
